@@ -278,6 +278,7 @@ namespace Kit_Studio
                 this.Teams.Clear();
                 this.UnicolorEntries.Clear();
                 TeamsToLicense.Clear();
+                txtDump.Clear();
 
                 // The list views are rebound to the now-empty dictionary so stale rows disappear.
                 this.lvLicensedTeams.ItemsSource = this.UnicolorEntries;
@@ -331,6 +332,7 @@ namespace Kit_Studio
                     if (openFileDialog.ShowDialog() == true)
                     {
                         this.LoadUniColorEntries(openFileDialog.FileName);
+                        this.DumpUniColorFile(openFileDialog.FileName);
                     }
                     else
                     {
@@ -529,9 +531,7 @@ namespace Kit_Studio
                     else if (teamId - maskSudam2014 == realId) { teamType = "(SUDAMERICANA 2014)"; }
                     else if (teamId - maskUnlicensedRegular == realId) { teamType = "(REGULAR)"; legalStatus = "(UNLICENSED)"; }
 
-                    // ElementAt throws if the real id exists but has no record with the matching
-                    // type tag.
-                    var teamInfoPair = Teams[realId].Where(pair => pair.Key == teamType).ElementAt(0);
+                    var teamInfoPair = Teams[realId].Where(pair => pair.Key == teamType).ElementAtOrDefault(0);
                     
                     teamName = teamInfoPair.Value;
                 }
