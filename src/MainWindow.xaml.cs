@@ -279,6 +279,7 @@ namespace Kit_Studio
                 this.UnicolorEntries.Clear();
                 TeamsToLicense.Clear();
                 txtDump.Clear();
+                teamBinPath = "";
 
                 // The list views are rebound to the now-empty dictionary so stale rows disappear.
                 this.lvLicensedTeams.ItemsSource = this.UnicolorEntries;
@@ -365,9 +366,8 @@ namespace Kit_Studio
                     this.changesMade = false;
                     this.miSave.IsEnabled = false;
 
-                    // This reads the dialog's InitialDirectory property, not the folder of the
-                    // chosen file.
-                    initialSavePath = openFileDialog.InitialDirectory;
+                    // Save dialogs start in the folder of the chosen UniColor file.
+                    initialSavePath = Path.GetDirectoryName(openFileDialog.FileName);
 
                     txtAddTeamId.IsEnabled = true;
                     btnAddUniColorEntry.IsEnabled = true;
@@ -580,7 +580,7 @@ namespace Kit_Studio
         /// </summary>
         private byte[] ReadCompressedStream(string fName)
         {
-            using (var filestream = new FileStream(fName, FileMode.Open))
+            using (var filestream = new FileStream(fName, FileMode.Open, FileAccess.Read))
             {
                 var fiHeader = new byte[16];
 
@@ -703,9 +703,10 @@ namespace Kit_Studio
                 }
 
                 WriteUniColorBin(fName, UnicolorEntries);
-            }
 
-            this.isSaved = true;
+                // Later edits set changesMade again, so the unsaved-changes prompt comes back.
+                this.changesMade = false;
+            }
         }
 
         /// <summary>
@@ -827,6 +828,8 @@ namespace Kit_Studio
 
             if (confirmation == MessageBoxResult.Yes)
             {
+                // The user has answered already, so Window_Closing does not ask again.
+                this.changesMade = false;
                 this.Close();
             }
         }
@@ -913,8 +916,8 @@ namespace Kit_Studio
                     this.miSave.IsEnabled = true;
 
                     // The real id is queued for the Team.bin kit-count patch only when the
-                    // checkbox is ticked.
-                    if (chkLicenseInTeamBinToo.IsChecked == true)
+                    // checkbox is ticked and a Team.bin was opened.
+                    if (chkLicenseInTeamBinToo.IsChecked == true && teamBinPath != "")
                     {
                         bool alreadyExists = TeamsToLicense.Any(id => id == teamRealId);
 
@@ -1165,9 +1168,9 @@ namespace Kit_Studio
             }
             else if (UnicolorEntries.Any(pair => pair.Value.RealId == newTeamId))
             {
-                // The message assumes the existing variant is the 0x40000 unlicensed one. A
-                // competition variant with this real id leaves that key absent.
-                MessageBox.Show(String.Format("Cannot add this entry because unlicensed entry for team with ID {0} ({1}, Fake ID: {2}) already exists in UniColor.bin\n\nYou might want to convert existing entry to licensed.", newTeamId.ToString(), UnicolorEntries[newTeamId + maskUnlicensedRegular].TeamName, UnicolorEntries[newTeamId + maskUnlicensedRegular].TeamId), "WARNING", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                // The message names the variant with the highest id, which is the 0x40000
+                // unlicensed one when it exists.
+                MessageBox.Show(String.Format("Cannot add this entry because unlicensed entry for team with ID {0} ({1}, Fake ID: {2}) already exists in UniColor.bin\n\nYou might want to convert existing entry to licensed.", newTeamId.ToString(), UnicolorEntries.Last(pair => pair.Value.RealId == newTeamId).Value.TeamName, UnicolorEntries.Last(pair => pair.Value.RealId == newTeamId).Value.TeamId), "WARNING", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return;
             }
             else if (!Teams.Any(pair => pair.Key == newTeamId))
