@@ -389,22 +389,20 @@ namespace Kit_Studio
 
             byte[] body_buff = this.ReadCompressedStream(fName);
 
-            // extract each scanline
-            var headerSize = TEAM_ENTRY_SIZE;
+            // extract each entry
             // A trailing partial record is ignored by the integer division.
-            var nScanLines = body_buff.Length / headerSize;
+            var nEntries = body_buff.Length / TEAM_ENTRY_SIZE;
 
-            for (var iScanLine = 0; iScanLine < nScanLines; iScanLine++)
+            for (var iEntry = 0; iEntry < nEntries; iEntry++)
             {
-                // file entry Header
-                var scanLine = Slice(body_buff, iScanLine * headerSize, headerSize);
-                var entryType = BitConverter.ToInt32(Slice(scanLine, 8, 4), 0);
+                var entry = Slice(body_buff, iEntry * TEAM_ENTRY_SIZE, TEAM_ENTRY_SIZE);
+                var teamId = BitConverter.ToInt32(Slice(entry, 8, 4), 0);
 
-                var teamNameBytes = Slice(scanLine, 234, 70);
+                var teamNameBytes = Slice(entry, 234, 70);
                 var teamName = System.Text.Encoding.UTF8.GetString(teamNameBytes).Replace("\0", "");
 
                 // kitCount is read but not used while loading.
-                var kitCount = Slice(scanLine, 23, 1)[0];
+                var kitCount = Slice(entry, 23, 1)[0];
 
                 var dataFileName = Path.GetFileName(fName);
 
@@ -418,7 +416,7 @@ namespace Kit_Studio
                 else if (dataFileName.EndsWith("Team5.bin")) { teamType = "(SUDAMERICANA 2013)"; }
                 else if (dataFileName.EndsWith("Team6.bin")) { teamType = "(SUDAMERICANA 2014)"; }
 
-                Teams.Add(entryType, new KeyValuePair<string, string>(teamType, teamName));
+                Teams.Add(teamId, new KeyValuePair<string, string>(teamType, teamName));
             }
         }
         /// <summary>
@@ -432,19 +430,18 @@ namespace Kit_Studio
 
             byte[] body_buff = this.ReadCompressedStream(fName);
 
-            var headerSize = UNICOLOR_ENTRY_SIZE;
-            var nScanLines = body_buff.Length / headerSize;
+            var nEntries = body_buff.Length / UNICOLOR_ENTRY_SIZE;
 
-            for (var iScanLine = 0; iScanLine < nScanLines; iScanLine++)
+            for (var iEntry = 0; iEntry < nEntries; iEntry++)
             {
-                var scanLine = Slice(body_buff, iScanLine * headerSize, headerSize);
-                var teamId = BitConverter.ToInt32(Slice(scanLine, 0, 4), 0);
+                var entry = Slice(body_buff, iEntry * UNICOLOR_ENTRY_SIZE, UNICOLOR_ENTRY_SIZE);
+                var teamId = BitConverter.ToInt32(Slice(entry, 0, 4), 0);
                 // 16383 is 0x3FFF, which keeps the low 14 bits as the real id. For example,
                 // 0x14000 + 57 gives real id 57.
                 var realId = (teamId & 16383);
 
-                var nKits = Slice(scanLine, 4, 1)[0];
-                var kitEntries = Slice(scanLine, 5, 80);
+                var nKits = Slice(entry, 4, 1)[0];
+                var kitEntries = Slice(entry, 5, 80);
 
                 string teamType = "(REGULAR)";
                 // Each mask is tested by exact subtraction, so only an id equal to mask plus real
@@ -510,13 +507,12 @@ namespace Kit_Studio
 
             byte[] body_buff = this.ReadCompressedStream(fName);
 
-            var headerSize = UNICOLOR_ENTRY_SIZE;
-            var nScanLines = body_buff.Length / headerSize;
+            var nEntries = body_buff.Length / UNICOLOR_ENTRY_SIZE;
 
-            for (var iScanLine = 0; iScanLine < nScanLines; iScanLine++)
+            for (var iEntry = 0; iEntry < nEntries; iEntry++)
             {
-                var scanLine = Slice(body_buff, iScanLine * headerSize, headerSize);
-                var teamId = BitConverter.ToInt32(Slice(scanLine, 0, 4), 0);
+                var entry = Slice(body_buff, iEntry * UNICOLOR_ENTRY_SIZE, UNICOLOR_ENTRY_SIZE);
+                var teamId = BitConverter.ToInt32(Slice(entry, 0, 4), 0);
                 var realId = (teamId & 16383);
 
                 String teamName = "";
@@ -719,21 +715,20 @@ namespace Kit_Studio
 
             byte[] body_buff = this.ReadCompressedStream(fileName);
 
-            var headerSize = TEAM_ENTRY_SIZE;
-            var nScanLines = body_buff.Length / headerSize;
+            var nEntries = body_buff.Length / TEAM_ENTRY_SIZE;
 
-            for (var iScanLine = 0; iScanLine < nScanLines; iScanLine++)
+            for (var iEntry = 0; iEntry < nEntries; iEntry++)
             {
-                var scanLine = Slice(body_buff, iScanLine * headerSize, headerSize);
-                var teamId = BitConverter.ToInt32(Slice(scanLine, 8, 4), 0);
-                var kitCount = Slice(scanLine, 23, 1)[0];
+                var entry = Slice(body_buff, iEntry * TEAM_ENTRY_SIZE, TEAM_ENTRY_SIZE);
+                var teamId = BitConverter.ToInt32(Slice(entry, 8, 4), 0);
+                var kitCount = Slice(entry, 23, 1)[0];
 
                 if (TeamsToLicense.Contains(teamId))
                 {
                     // The offset is relative to body_buff, so it matches the record read above
                     // only when body_buff holds the records from offset 0.
-                    if (kitCount == 0x05 || kitCount == 0x01) { body_buff[(iScanLine * headerSize) + 23] = 0x07; }
-                    else if (kitCount == 0x04) { body_buff[(iScanLine * headerSize) + 23] = 0x07; }
+                    if (kitCount == 0x05 || kitCount == 0x01) { body_buff[(iEntry * TEAM_ENTRY_SIZE) + 23] = 0x07; }
+                    else if (kitCount == 0x04) { body_buff[(iEntry * TEAM_ENTRY_SIZE) + 23] = 0x07; }
                 }
             }
 
