@@ -611,10 +611,10 @@ namespace Kit_Studio
         }
 
         /// <summary>
-        /// Despite its name this writes the buffer as is, with no compression. The status label is
-        /// updated even when the write throws.
+        /// Writes the buffer as is, with no compression. The status label is updated even when the
+        /// write throws.
         /// </summary>
-        private void WriteCompressedFile(string fName, byte[] uncompressed_body_buff)
+        private void WriteUncompressedFile(string fName, byte[] uncompressed_body_buff)
         {
             using (var filestream = new FileStream(fName, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
             {
@@ -732,7 +732,7 @@ namespace Kit_Studio
                 }
             }
 
-            WriteCompressedFile(saveName, body_buff);
+            WriteUncompressedFile(saveName, body_buff);
         }
 
         /// <summary>
