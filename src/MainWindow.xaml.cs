@@ -56,22 +56,13 @@ namespace Kit_Studio
 
         /// <summary>
         /// Item type for the kit-type combo box. The grid binds SelectedValuePath to _Value, so the
-        /// display string is the value written back into KitEntry.KitTypeName. _Key is only read in
-        /// the selection handler.
+        /// display string is the value written back into KitEntry.KitTypeName. _Key holds the type
+        /// byte but is not read.
         /// </summary>
         public class KitTypeComboBoxPairs
         {
             public int _Key { get; set; }
             public string _Value { get; set; }
-
-            /// <summary>
-            /// The parameterless constructor is used by cbKitType_SelectionChanged before it
-            /// replaces the instance with the selected item.
-            /// </summary>
-            public KitTypeComboBoxPairs()
-            {
-
-            }
 
             public KitTypeComboBoxPairs(int _key, string _value)
             {
@@ -259,8 +250,7 @@ namespace Kit_Studio
 
         private void miOpen_Click(object sender, RoutedEventArgs e)
         {
-            MessageBoxResult confirmation = MessageBoxResult.None;
-            confirmation = MessageBoxResult.Yes;
+            MessageBoxResult confirmation = MessageBoxResult.Yes;
 
             // The warning is only shown once a set of files is loaded and has been edited since
             // the last save.
@@ -400,9 +390,6 @@ namespace Kit_Studio
 
                 var teamNameBytes = Slice(entry, 234, 70);
                 var teamName = System.Text.Encoding.UTF8.GetString(teamNameBytes).Replace("\0", "");
-
-                // kitCount is read but not used while loading.
-                var kitCount = Slice(entry, 23, 1)[0];
 
                 var dataFileName = Path.GetFileName(fName);
 
@@ -631,20 +618,18 @@ namespace Kit_Studio
         }
 
         /// <summary>
-        /// Copies in 1000-byte chunks until Read returns 0. iCount is not used.
+        /// Copies in 1000-byte chunks until Read returns 0.
         /// </summary>
         private void CopyStream(System.IO.Stream src, System.IO.Stream dest)
         {
             var buffer = new byte[1000];
 
             var len = src.Read(buffer, 0, buffer.Length);
-            var iCount = 0;
 
             while (len > 0)
             {
                 dest.Write(buffer, 0, len);
                 len = src.Read(buffer, 0, buffer.Length);
-                iCount++;
             }
 
             dest.Flush();
@@ -813,8 +798,7 @@ namespace Kit_Studio
 
         private void miExit_Click(object sender, RoutedEventArgs e)
         {
-            MessageBoxResult confirmation = MessageBoxResult.None;
-            confirmation = MessageBoxResult.Yes;
+            MessageBoxResult confirmation = MessageBoxResult.Yes;
 
             if (this.changesMade == true && this.isSaved == false)
             {
@@ -848,10 +832,6 @@ namespace Kit_Studio
         {
             if (e.AddedItems.Count > 0)
             {
-                KitTypeComboBoxPairs selectedItem = new KitTypeComboBoxPairs();
-                selectedItem = (sender as System.Windows.Controls.ComboBox).SelectedItem as KitTypeComboBoxPairs;
-                int kitTypeValue = selectedItem._Key;
-
                 this.changesMade = true;
                 this.miSave.IsEnabled = true;
             }
@@ -947,8 +927,7 @@ namespace Kit_Studio
 
             if (numItems > 0)
             {
-                MessageBoxResult confirmation = MessageBoxResult.None;
-                confirmation = MessageBoxResult.Yes;
+                MessageBoxResult confirmation = MessageBoxResult.Yes;
 
                 if (numItems == 1)
                 {
@@ -1058,8 +1037,7 @@ namespace Kit_Studio
         /// </summary>
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            MessageBoxResult confirmation = MessageBoxResult.None;
-            confirmation = MessageBoxResult.Yes;
+            MessageBoxResult confirmation = MessageBoxResult.Yes;
 
             if (this.changesMade == true && this.isSaved == false)
             {
@@ -1174,12 +1152,12 @@ namespace Kit_Studio
                 return;
             }
 
-            var tmp = new System.Windows.Media.Color();
+            var white = new System.Windows.Media.Color();
 
-            tmp.A = 255;
-            tmp.R = 255;
-            tmp.G = 255;
-            tmp.B = 255;
+            white.A = 255;
+            white.R = 255;
+            white.G = 255;
+            white.B = 255;
 
             // This takes the name from the first Team record loaded for this id, whichever file it
             // came from.
@@ -1188,16 +1166,16 @@ namespace Kit_Studio
             // The default entry has three used white kits, Def. Player 1st, Def. Player 2nd and
             // Def. Goalkeeper 1st, plus seven Unused slots, so ten slots are always written.
             UniColorEntry newEntry = new UniColorEntry(newTeamId, newTeamId, 0x03, teamName, new List<KitEntry>(10){
-                new KitEntry(0x00,0x00,tmp,tmp),
-                new KitEntry(0x01,0x00,tmp,tmp),
-                new KitEntry(0x10,0x00,tmp,tmp),
-                new KitEntry(0xFF,0x00,tmp,tmp),
-                new KitEntry(0xFF,0x00,tmp,tmp),
-                new KitEntry(0xFF,0x00,tmp,tmp),
-                new KitEntry(0xFF,0x00,tmp,tmp),
-                new KitEntry(0xFF,0x00,tmp,tmp),
-                new KitEntry(0xFF,0x00,tmp,tmp),
-                new KitEntry(0xFF,0x00,tmp,tmp)
+                new KitEntry(0x00,0x00,white,white),
+                new KitEntry(0x01,0x00,white,white),
+                new KitEntry(0x10,0x00,white,white),
+                new KitEntry(0xFF,0x00,white,white),
+                new KitEntry(0xFF,0x00,white,white),
+                new KitEntry(0xFF,0x00,white,white),
+                new KitEntry(0xFF,0x00,white,white),
+                new KitEntry(0xFF,0x00,white,white),
+                new KitEntry(0xFF,0x00,white,white),
+                new KitEntry(0xFF,0x00,white,white)
             });
 
             UnicolorEntries.Add(newTeamId, newEntry);
