@@ -544,11 +544,11 @@ namespace Kit_Studio
         private bool isInflated(byte[] header, long streamLen)
         {
             var zlibMagicWord = new byte[] { 0x57, 0x45, 0x53, 0x59, 0x53 };
-            var eHeader = BitConverter.ToInt32(Slice(header, 8, 4), 0);
+            var packedSize = BitConverter.ToInt32(Slice(header, 8, 4), 0);
 
             if (zlibMagicWord.SequenceEqual(Slice(header, 3, 5)))
             {
-                if (eHeader == streamLen - 16)
+                if (packedSize == streamLen - 16)
                 {
                     return false;
                 }
