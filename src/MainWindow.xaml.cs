@@ -172,7 +172,7 @@ namespace Kit_Studio
             maskUnlicensedRegular = 0x40000;
 
         bool firstOpening = true;
-        bool isSaved, changesMade;
+        bool changesMade;
         string initialSavePath = "";
         string teamBinPath = "";
 
@@ -254,7 +254,7 @@ namespace Kit_Studio
 
             // The warning is only shown once a set of files is loaded and has been edited since
             // the last save.
-            if (!isSaved && !this.firstOpening && this.changesMade == true)
+            if (!this.firstOpening && this.changesMade == true)
             {
                 confirmation = MessageBox.Show("You haven't saved your changes yet. Clicking YES at this point would discard all your unsaved work.\n\nDo you wish to proceed?", "WARNING", MessageBoxButton.YesNo, MessageBoxImage.Exclamation);
             }
@@ -345,7 +345,6 @@ namespace Kit_Studio
                     txtLicFilter.IsEnabled = false;
                     txtUnlicFilter.IsEnabled = false;
 
-                    this.isSaved = false;
                     this.changesMade = false;
                     miSave.IsEnabled = false;
                     this.firstOpening = true;
@@ -800,7 +799,7 @@ namespace Kit_Studio
         {
             MessageBoxResult confirmation = MessageBoxResult.Yes;
 
-            if (this.changesMade == true && this.isSaved == false)
+            if (this.changesMade == true)
             {
                 confirmation = MessageBox.Show("You haven't saved your changes. Do you really want to exit?", "WARNING", MessageBoxButton.YesNo, MessageBoxImage.Exclamation);
             }
@@ -1039,7 +1038,7 @@ namespace Kit_Studio
         {
             MessageBoxResult confirmation = MessageBoxResult.Yes;
 
-            if (this.changesMade == true && this.isSaved == false)
+            if (this.changesMade == true)
             {
                 confirmation = MessageBox.Show("You haven't saved your changes. Do you really want to exit?", "WARNING", MessageBoxButton.YesNo, MessageBoxImage.Exclamation);
             }
